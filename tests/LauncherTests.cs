@@ -16,6 +16,7 @@ public class LauncherTests : IDisposable
     string Root => Path.Combine(Temp, "root");
     string Installed => Path.Combine(Root, "EmbertideLauncher.exe");
     string LogFile => Path.Combine(Temp, "log.txt");
+    string NoFeed => Path.Combine(Temp, "no-feed");
 
     static string FindRepo()
     {
@@ -38,7 +39,7 @@ public class LauncherTests : IDisposable
         ProcessStartInfo Info = new ProcessStartInfo(File, Args);
         Info.Environment["EMBERTIDE_QUIET"] = LogFile;
         Info.Environment["EMBERTIDE_ROOT"] = Root;
-        Info.Environment["EMBERTIDE_FEED"] = FeedDir ?? Path.Combine(Temp, "no-feed");
+        Info.Environment["EMBERTIDE_FEED"] = FeedDir ?? NoFeed;
         Info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Temp, "registry");
         Info.Environment["TMPDIR"] = Temp;
         Info.Environment["PATH"] = Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
@@ -78,7 +79,7 @@ public class LauncherTests : IDisposable
     public void LaunchStartsGameWithoutUpdateWhenUpToDateOrOffline()
     {
         string FeedDir = Install("1.0");
-        foreach (string Dir in new[] { FeedDir, Path.Combine(Temp, "no-feed") })
+        foreach (string Dir in new[] { FeedDir, NoFeed })
         {
             Assert.Equal(0, Launcher(Installed, Dir));
             Assert.DoesNotContain(Log, L => L.Contains("wymagana aktualizacja"));
@@ -102,7 +103,7 @@ public class LauncherTests : IDisposable
         Assert.True(File.Exists(Installed + ".old"));
         Assert.True(File.Exists(Installed));
 
-        Assert.Equal(0, Launcher(Installed, Path.Combine(Temp, "no-feed")));
+        Assert.Equal(0, Launcher(Installed, NoFeed));
         Assert.False(File.Exists(Installed + ".old"));
     }
 
@@ -141,7 +142,7 @@ public class LauncherTests : IDisposable
         Assert.Equal(1, Launcher(Built, FeedDir));
         Assert.Contains(Log, L => L.Contains("Pobrana paczka nie zawiera gry."));
 
-        Assert.Equal(1, Launcher(Built, Path.Combine(Temp, "no-feed")));
+        Assert.Equal(1, Launcher(Built, NoFeed));
     }
 
     [Fact]
