@@ -76,13 +76,16 @@ namespace Embertide
                 Log(Title + ": " + (Err == null ? "ok" : Err.Message));
                 return Err;
             }
+            bool Busy = true;
+            // The window stays until Work ends, so its result is the one returned
+            Win.FormClosing += delegate (object Sender, FormClosingEventArgs E) { E.Cancel = Busy; };
             Win.Shown += delegate
             {
                 Thread T = new Thread(delegate ()
                 {
                     try { Work(Win); }
                     catch (Exception Ex) { Err = Ex; }
-                    Win.BeginInvoke((Action)Win.Close);
+                    Win.BeginInvoke((Action)delegate { Busy = false; Win.Close(); });
                 });
                 T.IsBackground = true;
                 T.Start();
