@@ -19,8 +19,8 @@ namespace Embertide
         {
             get
             {
-                string flat = Environment.GetEnvironmentVariable("EMBERTIDE_ROOT");
-                if (!String.IsNullOrEmpty(flat)) return flat; // test install, for developers
+                string root = Environment.GetEnvironmentVariable("EMBERTIDE_ROOT");
+                if (!String.IsNullOrEmpty(root)) return root; // test install, for developers
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Programs", AppName);
